@@ -29,6 +29,29 @@ internal struct Geometry
     }
 }
 
+/// <summary>One route from a sound to the listener, as RouteSearch measured it.</summary>
+internal struct RouteInfo
+{
+    /// <summary>Metres along the route; links add none.</summary>
+    public float Length;
+    /// <summary>A single leg with no links: heard from the source itself.</summary>
+    public bool Straight;
+    /// <summary>The point before the listener, where the sound comes into the listener's space.</summary>
+    public Vector3 Arrival;
+    /// <summary>Degrees the route bends, summed over its corners.</summary>
+    public float Turn;
+    /// <summary>Metres the corners add over the straight legs.</summary>
+    public float Detour;
+    /// <summary>The corners' diffraction loss and the cut-off they leave.</summary>
+    public float DiffDb, DiffHz;
+    public int ShutDoors;
+    /// <summary>Portals and teleporters the route goes through.</summary>
+    public int Links;
+}
+
+/// <summary>Which sounds keep the Floor: voices and loud sounds do, quiet ones don't.</summary>
+internal enum SoundClass { Voice, Loud, Quiet }
+
 /// <summary>
 /// How a sound is heard: along its routes, through walls and over distance, as a volume and a low-pass cut-off.
 /// </summary>
@@ -104,7 +127,7 @@ internal static class SoundModel
                 ref loudness, ref logCut);
         }
         // A muffled share carried through the floor, set in the config.
-        if (cls != SoundClass.Ambient && s.FloorVolume.Value > 0)
+        if (cls != SoundClass.Quiet && s.FloorVolume.Value > 0)
         {
             // FloorVolume goes in as a linear amplitude, not through Gain, so its power is its
             // square.

@@ -445,7 +445,7 @@ internal sealed class SoundRuntime : MonoBehaviour
             if (!e.Echo)
             {
                 e.Echo = e.Go.AddComponent<SoundEcho>();
-                e.Echo.Init(e.Sounds[0].Source, voice ? SoundEcho.Kind.Voice : SoundEcho.Kind.Sound);
+                e.Echo.Init(e.Sounds[0].Source, voice ? SoundEcho.Kind.Voice : SoundEcho.Kind.Loud);
             }
         }
         if (e.Echo) { e.Echo.Far = e.Far; e.Echo.Playing = true; }
