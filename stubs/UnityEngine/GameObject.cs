@@ -38,6 +38,7 @@ public sealed class GameObject : Object
     {
         if (_activeSelf == value) return;
         _activeSelf = value;
+        version++;
         EngineLoop.RefreshTree(transform);
     }
 

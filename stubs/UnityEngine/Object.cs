@@ -23,6 +23,9 @@ public class Object
     internal static readonly List<Object> Live = new List<Object>();
     static readonly List<Object> PendingDestroy = new List<Object>();
     static int _lastId;
+    // Bumped whenever the set of findable objects may change, so repeated finds (one per ray cast) reuse one scan.
+    internal static int version;
+    static readonly Dictionary<(Type, bool), (int version, Array found)> Found = new Dictionary<(Type, bool), (int, Array)>();
 
     readonly int _id;
     string _name = "";
@@ -32,6 +35,7 @@ public class Object
     {
         _id = ++_lastId;
         Live.Add(this);
+        version++;
     }
 
     public virtual string name { get => _name; set => _name = value; }
@@ -69,6 +73,7 @@ public class Object
     {
         destroyed = true;
         Live.Remove(this);
+        version++;
     }
 
     // Runs the end-of-frame destroys, including ones asked for by OnDestroy.
@@ -87,6 +92,7 @@ public class Object
         PendingDestroy.Clear();
         foreach (var obj in Live.ToArray()) obj.destroyed = true;
         Live.Clear();
+        version++;
     }
 
     public static void DontDestroyOnLoad(Object target)
@@ -156,7 +162,12 @@ public class Object
     static bool Findable(GameObject gameObject, bool includeInactive) =>
         includeInactive || gameObject.activeInHierarchy && gameObject.scene.IsValid();
 
-    internal static T[] FindAll<T>(bool includeInactive) => Components<T>(includeInactive).ToArray();
+    internal static T[] FindAll<T>(bool includeInactive)
+    {
+        var key = (typeof(T), includeInactive);
+        if (!Found.TryGetValue(key, out var hit) || hit.version != version) Found[key] = hit = (version, Components<T>(includeInactive).ToArray());
+        return (T[])hit.found.Clone();
+    }
     public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false);
     public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive);
     public static T FindObjectOfType<T>() where T : Object => Components<T>(false).FirstOrDefault();

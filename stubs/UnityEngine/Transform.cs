@@ -92,6 +92,7 @@ public class Transform : Component, IEnumerable
         }
         parentTransform = parent;
         parent?.children.Add(this);
+        version++;
         if (worldPositionStays)
         {
             position = worldPosition;
