@@ -115,7 +115,6 @@ public class Object
         foreach (var pair in copies) CopyFields(pair.Key, pair.Value, copies);
         copy.name = source.name + "(Clone)";
         Transform from = source.transform, to = copy.transform;
-        if (parent == null) copy.sceneState = SceneManager.ActiveState;
         // In world space the copy keeps the original's world pose; otherwise its local pose under the new parent.
         if (instantiateInWorldSpace) { to.SetParent(parent, false); to.position = from.position; to.rotation = from.rotation; }
         else to.SetParent(parent, false);
