@@ -185,7 +185,7 @@ internal sealed class MicTest : MonoBehaviour
 
     // Clones a row under an inactive holder so the game's own scripts on it are
     // removed before any of them wakes up.
-    private static GameObject Copy(GameObject source, Transform parent, string name)
+    internal static GameObject Copy(GameObject source, Transform parent, string name)
     {
         GameObject holder = new GameObject("MicTestHolder");
         // The inactive holder keeps the clone's Awake and OnEnable from running. DestroyImmediate

@@ -49,11 +49,7 @@ internal static class TestSounds
             };
         if (kind != null)
         {
-            // Flattened so the sound lands level with the listener when looking up or down.
-            // Looking straight up or down gives near zero, so world forward is used instead.
-            var forward = Vector3.ProjectOnPlane(listener.transform.forward, Vector3.up).normalized;
-            if (forward.sqrMagnitude < 0.01f) forward = Vector3.forward;
-            Place(kind.Value, listener.transform.position + forward * 6f);
+            Place(kind.Value, InFront(listener.transform));
         }
 
         // Unscaled time keeps the once-a-second log running while the game is paused. It is
@@ -77,6 +73,16 @@ internal static class TestSounds
                 Plugin.Log.LogInfo($"Test sound {SoundRuntime.Line(emitter)}{space}");
             }
         }
+    }
+
+    /// <summary>6 m in front of the listener, where the keys and the debug command place sounds.</summary>
+    internal static Vector3 InFront(Transform listener)
+    {
+        // Flattened so the sound lands level with the listener when looking up or down.
+        // Looking straight up or down gives near zero, so world forward is used instead.
+        var forward = Vector3.ProjectOnPlane(listener.forward, Vector3.up).normalized;
+        if (forward.sqrMagnitude < 0.01f) forward = Vector3.forward;
+        return listener.position + forward * 6f;
     }
 
     private static float nextLog;
