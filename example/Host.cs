@@ -171,7 +171,7 @@ public sealed class Host
     {
         var t = n / (double)Rate;
         var note = Math.Sin(2 * Math.PI * 140 * t) + 0.5 * Math.Sin(2 * Math.PI * 280 * t) + 0.25 * Math.Sin(2 * Math.PI * 420 * t);
-        var syllables = 0.75 + 0.25 * Math.Sin(2 * Math.PI * 4 * t);
+        var syllables = 0.85 + 0.15 * Math.Sin(2 * Math.PI * 4 * t);
         return (float)(0.5 * note / 1.75 * syllables);
     }
 
@@ -394,11 +394,15 @@ public sealed class Host
                 Need(args, 0, 0, "fire");
                 var body = _players.Values.FirstOrDefault(p => p.Local && p.Body)?.Body;
                 if (!body) throw new ArgumentException("no local player's body");
+                var weapon = body.GetComponentInChildren<Weapon>();
+                var ammo = weapon.currentAmmo;
                 body.fire1.SetPressed(true);
                 Step();
                 body.fire1.SetPressed(false);
+                // A round gone is a shot fired, which the game plays.
+                if (weapon.currentAmmo < ammo) weapon.GetComponent<AudioSource>().Play();
                 Step();
-                return $"fire: ammo {body.GetComponentInChildren<Weapon>().currentAmmo}";
+                return $"{(weapon.currentAmmo < ammo ? "shot fired" : "no shot")}, ammo {weapon.currentAmmo}";
             }
             case "sound":
                 Need(args, 6, 6, "sound NAME X Y Z RANGE loud|quiet|voice");
@@ -562,8 +566,15 @@ public sealed class Host
         var body = new GameObject(player.Name, typeof(FirstPersonController));
         body.transform.position = player.Position;
         body.transform.rotation = Quaternion.Euler(0f, player.Yaw, 0f);
-        new GameObject("Weapon", typeof(Weapon)).transform.SetParent(body.transform, false);
-        var voice = new GameObject("Voice", typeof(AudioSource), typeof(VoiceStream), typeof(VoiceRecorder));
+        // The weapon's shot is loud and, for its owner, played without position.
+        var weapon = new GameObject(player.Name + " weapon", typeof(Weapon), typeof(AudioSource));
+        weapon.transform.SetParent(body.transform, false);
+        var shot = weapon.GetComponent<AudioSource>();
+        shot.playOnAwake = false;
+        shot.clip = Clip("Shot", "shot");
+        shot.maxDistance = 200f;
+        shot.spatialBlend = player.Local ? 0f : 1f;
+        var voice = new GameObject(player.Name + " voice", typeof(AudioSource), typeof(VoiceStream), typeof(VoiceRecorder));
         voice.transform.SetParent(body.transform, false);
         var source = voice.GetComponent<AudioSource>();
         source.spatialBlend = 1f;
@@ -592,16 +603,18 @@ public sealed class Host
         return $"sound {name} ({kind}) at {at}, range {range} m";
     }
 
-    // One second, looped: noise bursts twice a second, soft taps, or the voice-like tone.
+    // One second, looped: noise bursts twice a second, soft taps, or the voice-like tone; a shot is
+    // half a second of fading noise.
     private static AudioClip Clip(string name, string kind)
     {
         var random = new System.Random(1);
-        var data = new float[Rate];
-        for (var i = 0; i < Rate; i++)
+        var data = new float[kind == "shot" ? Rate / 2 : Rate];
+        for (var i = 0; i < data.Length; i++)
         {
             var t = i / (float)Rate;
             data[i] = kind switch
             {
+                "shot" => 0.9f * (1f - 2f * t) * (float)(random.NextDouble() * 2 - 1),
                 "loud" => t % 0.5f < 0.1f ? 0.9f * (1f - (t % 0.5f) / 0.1f) * (float)(random.NextDouble() * 2 - 1) : 0f,
                 "quiet" => t % 0.4f < 0.01f ? 0.2f * (1f - (t % 0.4f) / 0.01f) * (float)(random.NextDouble() * 2 - 1) : 0f,
                 _ => Voice(i),
@@ -694,9 +707,10 @@ public sealed class Host
             var slider = player.Row ? player.Row.GetComponentInChildren<Slider>(true) : null;
             return $"{name} lobby voice: {Describe(player.Client.vstream.outputSource)}"
                 + $"\n{name} body voice: {(body ? Describe(body.outputSource) : "no body")}"
-                + (slider ? $"\n{name} volume slider: {slider.value:0.00}" : "");
+                + (player.Body ? $"\n{name} shot: {Describe(player.Body.GetComponentInChildren<Weapon>().GetComponent<AudioSource>())}" : "")
+                + (slider ? $"\n{name} volume slider: {slider.value:0.00}" : "") + Ear();
         }
-        if (_sounds.TryGetValue(name, out var source) && source) return $"{name}: {Describe(source)}";
+        if (_sounds.TryGetValue(name, out var source) && source) return $"{name}: {Describe(source)}" + Ear();
         var label = Label(name);
         if (!label) throw new ArgumentException($"nothing named '{name}'");
         var toggle = label.GetComponentInParent<Toggle>();
@@ -704,6 +718,20 @@ public sealed class Host
         var row = label.transform.parent;
         var rowSlider = row ? row.GetComponentInChildren<Slider>(true) : null;
         return rowSlider ? $"slider '{name}': {rowSlider.value:0.00}" : $"text '{name}' has no checkbox or slider";
+    }
+
+    // What the listener heard in its last 8192 samples (170 ms), every source together: gains
+    // written into the audio itself show only here.
+    private static string Ear()
+    {
+        var samples = new float[8192];
+        var sum = 0.0;
+        for (var channel = 0; channel < 2; channel++)
+        {
+            AudioListener.GetOutputData(samples, channel);
+            foreach (var sample in samples) sum += sample * sample;
+        }
+        return $"\near hears rms {Math.Sqrt(sum / (2 * samples.Length)):0.0000}";
     }
 
     private static string Describe(AudioSource source)
