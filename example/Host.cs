@@ -714,10 +714,10 @@ public sealed class Host
         var label = Label(name);
         if (!label) throw new ArgumentException($"nothing named '{name}'");
         var toggle = label.GetComponentInParent<Toggle>();
-        if (toggle) return $"checkbox '{name}': {(toggle.isOn ? "on" : "off")}";
+        if (toggle) return $"checkbox '{name}': {(toggle.isOn ? "on" : "off")}" + Ear();
         var row = label.transform.parent;
         var rowSlider = row ? row.GetComponentInChildren<Slider>(true) : null;
-        return rowSlider ? $"slider '{name}': {rowSlider.value:0.00}" : $"text '{name}' has no checkbox or slider";
+        return (rowSlider ? $"slider '{name}': {rowSlider.value:0.00}" : $"text '{name}' has no checkbox or slider") + Ear();
     }
 
     // What the listener heard in its last 8192 samples (170 ms), every source together: gains
