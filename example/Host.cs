@@ -216,7 +216,7 @@ public sealed class Host
         {
             return "error: usage: " + e.Message;
         }
-        catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException || e is IOException || e is SocketException)
+        catch (Exception e)
         {
             return "error: " + e.Message;
         }
