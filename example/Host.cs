@@ -11,7 +11,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BepInEx;
-using FishNet.Object;
 using HeathenEngineering.SteamworksIntegration;
 using TMPro;
 using UnityEngine;
