@@ -34,7 +34,7 @@ internal sealed class MicTest : MonoBehaviour
     private AudioClip _clip;
     private AudioSource _playback;
     private string _device;
-    private float _level;
+    private float _level = FloorDb;
     private float _nextFind;
 
     public static MicTest Instance { get; private set; }

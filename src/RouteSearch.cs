@@ -892,7 +892,7 @@ namespace SoundPropagation
 
             _chain.Clear();
             _chainJumps.Clear();
-            int shutDoors = 0;
+            int shutDoors = 0, lastDoor = -1;
 
             _chain.Add(sound);
             Field chain = f;
@@ -907,9 +907,14 @@ namespace SoundPropagation
                 if (chain.Jump[c] == chain.Gen) { _chainJumps.Add(_chain.Count - 1); chain = chain.After; }
                 else if (doors != null)
                 {
-                    // -1 when the step is not a single grid move, which then counts no door.
+                    // -1 when the step is not a single grid move, which then counts no door. The steps
+                    // into and out of a cell inside a door's box cross that one door once.
                     int step = StepTo(grid, n - c);
-                    if (step >= 0 && doors.Shut(c, step, closed)) shutDoors++;
+                    if (step >= 0 && doors.Shut(c, step, closed) && doors.DoorOfStep[c * 27 + step] != lastDoor)
+                    {
+                        shutDoors++;
+                        lastDoor = doors.DoorOfStep[c * 27 + step];
+                    }
                 }
                 c = n;
             }
