@@ -31,21 +31,6 @@ internal sealed class VoiceFade : MonoBehaviour
         _target = _seconds > 0f ? Mathf.Lerp(_from, 1f, (Time.unscaledTime - _start) / _seconds) : 1f;
     }
 
-    private void OnAudioFilterRead(float[] data, int channels)
-    {
-        var target = _target;
-        var gain = _gain;
-        // Once the fade is done the audio passes through untouched.
-        if (gain == 1f && target == 1f) return;
-        int frames = data.Length / channels;
-        // As in VoiceGain: the gain moves to the target a little on each frame of the buffer.
-        float step = frames > 0 ? (target - gain) / frames : 0f;
-        for (int i = 0, k = 0; i < frames; i++)
-        {
-            gain += step;
-            for (int c = 0; c < channels; c++, k++)
-                data[k] *= gain;
-        }
-        _gain = target;
-    }
+    // Ramps as VoiceGain does, and passes the audio through untouched once the fade is done.
+    private void OnAudioFilterRead(float[] data, int channels) => _gain = VoiceGain.Ramp(data, channels, _gain, _target);
 }
