@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using SoundPropagation;
 using UnityEngine;
 using Xunit;
@@ -150,7 +151,7 @@ public class PlayerJobs : World
 
     /// <summary>Also issue 11's test of DebugCommands.</summary>
     [Fact]
-    public void Job26_DebugCommandsAnswerOverThePort()
+    public async Task Job26_DebugCommandsAnswerOverThePort()
     {
         Map();
         Run("options");
@@ -172,6 +173,6 @@ public class PlayerJobs : World
         new StreamWriter(stream) { AutoFlush = true }.WriteLine("ear off");
         var answered = new StreamReader(stream).ReadLineAsync();
         while (!answered.IsCompleted) Frames(1f / 60f);
-        Assert.Equal("ok ear off", answered.Result);
+        Assert.Equal("ok ear off", await answered);
     }
 }

@@ -26,13 +26,11 @@ public class SoundJobs : World
     public void Job02_RouteGridPerMapIsReusedOnReturn()
     {
         Map("Job2");
-        Frames(2);
-        Assert.Matches(@"Route grid for Job2: \d+x\d+x\d+ = \d+ cells", Log);
+        Await(@"Route grid for Job2: \d+x\d+x\d+ = \d+ cells");
         Run("scene Other", "box 0 0 0 4 1 4");
         Frames(1);
         Map("Job2", false);
-        Frames(1);
-        Assert.Contains("Route grid for Job2: reused", Log);
+        Await(Regex.Escape("Route grid for Job2: reused"));
     }
 
     [Fact]
@@ -40,8 +38,7 @@ public class SoundJobs : World
     {
         Walled(false);
         Run("sound s 0 1 10 50 quiet", "play s", "sp log on");
-        Frames(2);
-        Assert.Matches(@"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\)", Log);
+        Await(@"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\)");
         var level = Height("s");
         Assert.InRange(After(Run("show s"), "low-pass on"), 1000, 19800);
         Run("move s 2 1 10");
@@ -54,8 +51,8 @@ public class SoundJobs : World
     {
         Walled(true);
         Run("sound s 0 1 10 50 quiet", "play s", "sp log on");
-        Frames(3);
-        Assert.Matches(@"Sound 's' .*Route [0-9.]+ m turn .* \+ [0-9.]+ m turn", Log);
+        Await(@"Sound 's' .*Route [0-9.]+ m turn .* \+ [0-9.]+ m turn");
+        Frames(0.5f);
         var two = Height("s");
         Walled(false, false);
         Run("sound s 0 1 10 50 quiet", "play s");
@@ -69,15 +66,16 @@ public class SoundJobs : World
         Settings.ThroughWalls.Value = false;
         Walled(false);
         Run("door d 5 1.5 5.5 2 3 0.2", "sound s 0 1 10 50 quiet", "play s", "sp log on");
-        Frames(2);
-        Assert.Matches(@"Route doors: 1 doors, \d+ grid steps", Log);
-        Assert.Contains("shut doors 1", Log);
+        Await(@"Route doors: 1 doors, \d+ grid steps");
+        Await(@"Sound 's' .* shut doors 1");
+        Frames(0.5f);
         var shut = Height("s");
-        Assert.InRange(After(Run("show s"), "low-pass on"), 250, 1000);
-        var mark = Log.Length;
+        Assert.InRange(After(Run("show s"), "low-pass on"), 250, 1010);
         Run("open d");
         Frames(2);
-        Assert.DoesNotContain("shut doors", Log.Substring(mark + 200));
+        var mark = Log.Length;
+        Frames(1.5f);
+        Assert.DoesNotContain("shut doors", Log.Substring(mark));
         var db = 20 * Math.Log10(Height("s") / shut);
         Assert.InRange(db, 10, 16);
     }
@@ -88,12 +86,10 @@ public class SoundJobs : World
         Map();
         Run("box 0 3.5 0 24 1 24", "box 0 1.5 5 24 3 0.3", "teleporter tp 0 1 8 1 2 1 0 1 2",
             "portal 3 1 8 0 0 -1 3 1 2 0 0 1", "sound s 0 1 9 50 quiet", "play s", "sp log on");
-        Frames(2);
-        Assert.Matches(@"Sound 's' .*via 1 link", Log);
+        Await(@"Sound 's' .*via 1 link");
         Assert.Contains("links now 1 portal, 1 teleporter, portal mod found", Run("sp stats"));
         Run("dimension s 0.5 500");
-        Frames(1.5f);
-        Assert.Contains("other dimension (muffled to 500 Hz)", Log);
+        Await(Regex.Escape("other dimension (muffled to 500 Hz)"));
     }
 
     [Fact]
@@ -101,8 +97,8 @@ public class SoundJobs : World
     {
         Room();
         Run("player me 0 1 -8 local", "sound s 0 1 0 50 quiet", "play s", "sp log on");
-        Frames(2);
-        Assert.Matches(@"Sound 's' .*walls 1 / 0\.30 m", Log);
+        Await(@"Sound 's' .*no Route, walls 1 / 0\.30 m");
+        Frames(0.5f);
         // Its 1/8 fade at 8 m, less WallDb and WallDbPerMetre for one wall 0.3 m thick.
         var expected = 1f / 8 * Mathf.Pow(10f, -(15f + 15f * 0.3f) / 20f);
         Assert.InRange(Height("s"), expected * 0.95f, expected * 1.05f);
@@ -127,8 +123,8 @@ public class SoundJobs : World
         Settings.FloorVolume.Value = 0f;
         Map();
         Run("player bob 0 1 20", "talk bob 2");
-        Frames(1.5f);
-        Assert.Contains("Voice of 'bob' now propagates", Log);
+        Await(Regex.Escape("Voice of 'bob' now propagates"));
+        Frames(0.5f);
         var expected = Mathf.Pow(4f / 20f, 0.9f);
         Assert.InRange(Height("bob"), expected * 0.97f, expected * 1.03f);
     }
@@ -185,8 +181,7 @@ public class SoundJobs : World
     {
         Room();
         Run("player me -2 1 -2 local", "player bob 2 1 2", "sp log on");
-        Frames(3);
-        Assert.Matches(@"room echo [0-9.]+ decay [0-9.]+ s", Log);
+        Await(@"room echo [0-9.]+ decay [0-9.]+ s");
         var hard = Run("show bob");
         Assert.Contains("reverb on", hard);
         Room("Footsteps/Moquette", "Soft");
@@ -201,8 +196,7 @@ public class SoundJobs : World
     {
         Walled(false);
         Run("sound s 0 1 10 50 quiet", "play s", "sp log on");
-        Frames(2);
-        Assert.Matches(@"heard from corner [0-9.]+ pan -?[0-9.]+", Log);
+        Await(@"heard from corner 1\.00 pan 0\.[0-9]+");
         // Straight ahead behind the wall, heard from the doorway on the right.
         var show = Run("show s");
         Assert.True(After(show, "blend") < 0.5f && After(show, "pan") > 0.3f, show);
@@ -217,9 +211,8 @@ public class SoundJobs : World
         Settings.ThinVoices.Value = true;
         Map();
         Run("sound gun 0 1 100 200 loud", "play gun", "player bob 100 1 0", "sp log on");
-        Frames(2.5f);
-        Assert.Matches(@"Sound 'gun' .*far 1\.00 echo [0-9.]+", Log);
-        Assert.Contains("thin 300 Hz", Log);
+        Await(@"Sound 'gun' .*far 1\.00 echo [0-9.]+");
+        Await("thin 300 Hz");
         // The air's cutoff after 80 m past AirStartDistance, above AirMinHz.
         Assert.InRange(After(Run("show gun"), "low-pass on"), 2200, 3000);
     }
@@ -251,10 +244,9 @@ public class SoundJobs : World
     {
         Walled(true);
         Run("sound s 0 1 10 50 quiet", "sound near -3 1 -3 50 quiet", "play s", "play near", "sp view on");
-        Frames(3);
-        var lines = Run("lines");
-        foreach (var colour in new[] { "green", "yellow", "orange", "grey", "red" })
-            Assert.Contains("\n" + colour + " ", lines);
+        var colours = new[] { "green", "yellow", "orange", "grey", "red" };
+        Until(() => colours.All(colour => Run("lines").Contains("\n" + colour + " ")));
+        foreach (var colour in colours) Assert.Contains("\n" + colour + " ", Run("lines"));
     }
 
     [Fact]

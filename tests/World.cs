@@ -83,6 +83,22 @@ public abstract class World
         }
     }
 
+    /// <summary>
+    /// Runs frames until the plug-in has logged a line matching the pattern, for what waits on the
+    /// route search thread and the once-a-second log; fails after that many seconds of game time.
+    /// </summary>
+    protected void Await(string pattern)
+    {
+        Until(() => Regex.IsMatch(Log, pattern));
+        Assert.Matches(pattern, Log);
+    }
+
+    /// <summary>Runs frames until the condition holds, or for six seconds of game time.</summary>
+    protected static void Until(Func<bool> done)
+    {
+        for (var waited = 0f; waited < 6 && !done(); waited += 0.1f) Frames(0.1f);
+    }
+
     /// <summary>A number that follows a text in what a command printed, such as "curve height".</summary>
     protected static float After(string text, string label)
     {
