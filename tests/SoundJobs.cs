@@ -254,7 +254,7 @@ public class SoundJobs : World
     {
         Map();
         Run("sound a 0 1 5 50 quiet", "sound b 0 1 -5 50 quiet", "play a", "play b", "sp log on");
-        Frames(3);
+        Frames(3.5f);
         Assert.InRange(Regex.Matches(Log, "Sound 'a' ").Count, 3, 4);
         Assert.InRange(Regex.Matches(Log, "Sound 'b' ").Count, 3, 4);
     }
