@@ -221,16 +221,13 @@ public class SoundJobs : World
     public void Job16_HandsOffWhenItShould()
     {
         Room();
-        Run("player me -2 1 -2 local", "sound s 2 1 2 50 quiet", "sound gun 0 1 0 200 loud", "play s");
-        // The local player's own shot, played without position on its body.
-        var body = UnityEngine.Object.FindObjectsOfType<FirstPersonController>().First(p => p.IsOwner);
-        var gun = UnityEngine.Object.FindObjectsOfType<AudioSource>().First(s => s.name == "gun");
-        gun.transform.SetParent(body.transform, false);
-        gun.spatialBlend = 0f;
-        Run("play gun");
+        Run("player me -2 1 -2 local", "sound s 2 1 2 50 quiet", "play s");
         Frames(1);
+        // The local player's own shot, which the game plays without position.
+        Run("fire");
+        Frames(0.2f);
         Assert.Contains("Custom rolloff", Run("show s"));
-        Assert.Matches("Logarithmic rolloff.*reverb on", Run("show gun"));
+        Assert.Matches("me shot: playing.*Logarithmic rolloff.*reverb on", Run("show me"));
         Run("sp enabled off");
         Frames(0.2f);
         Assert.Contains("Logarithmic rolloff", Run("show s"));
