@@ -45,7 +45,6 @@ public class MonoBehaviour : Behaviour
     public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
     public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
     public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, routine);
-    public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
 }
 
 public sealed class Coroutine

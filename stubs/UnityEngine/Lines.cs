@@ -52,7 +52,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = (int)Rendering.RenderQueue.Geometry;
         public void SetInt(string name, int value) => _ints[name] = value;
-        public int GetInt(string name) => _ints.TryGetValue(name, out var value) ? value : 0;
     }
 }
 

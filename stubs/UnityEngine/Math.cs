@@ -299,17 +299,6 @@ public struct Matrix4x4
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return MultiplyPoint3x4(p) / w;
-    }
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 }
 
 public struct Bounds
@@ -365,9 +354,7 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1) { }
     public static Color red => new Color(1, 0, 0);
     public static Color green => new Color(0, 1, 0);
-    public static Color blue => new Color(0, 0, 1);
     public static Color white => new Color(1, 1, 1);
-    public static Color black => new Color(0, 0, 0);
     public static Color yellow => new Color(1, 0.92156863f, 0.015686275f);
     public static Color cyan => new Color(0, 1, 1);
     public static Color magenta => new Color(1, 0, 1);
@@ -386,7 +373,6 @@ public static class Mathf
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public const float Infinity = float.PositiveInfinity;
     public const float NegativeInfinity = float.NegativeInfinity;
     public static readonly float Epsilon = float.Epsilon;
 
@@ -410,7 +396,6 @@ public static class Mathf
     public static float Log10(float f) => (float)Math.Log10(f);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
     public static float Asin(float f) => (float)Math.Asin(f);
     public static float Acos(float f) => (float)Math.Acos(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
@@ -442,7 +427,6 @@ public static class Mathf
 public static class Random
 {
     static System.Random _random = new System.Random();
-    public static void InitState(int seed) => _random = new System.Random(seed);
     public static float value => (float)_random.NextDouble();
     // The float form includes max; the int form excludes it, as in the engine.
     public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * (float)_random.NextDouble();

@@ -262,7 +262,6 @@ namespace Unity.Collections
         }
 
         public int Length => _items?.Length ?? 0;
-        public bool IsCreated => _items != null;
         public void Dispose() => _items = null;
     }
 }

@@ -20,7 +20,6 @@ public struct Scene
     internal Scene(SceneState state) { this.state = state; }
     public string name => state?.name;
     public int handle => state?.handle ?? 0;
-    public bool isLoaded => IsValid();
     public bool IsValid() => state != null && state.loaded;
 
     public GameObject[] GetRootGameObjects()

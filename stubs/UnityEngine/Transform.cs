@@ -15,7 +15,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
     public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
     public Vector3 localScale { get => _localScale; set => _localScale = value; }
-    public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -48,7 +47,6 @@ public class Transform : Component, IEnumerable
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
     public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
