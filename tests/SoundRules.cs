@@ -155,6 +155,17 @@ public class SoundRules : World
     }
 
     [Fact]
+    public void ShutDoorHoldingACellCentreCountsOnce()
+    {
+        // The wall and its door lie on the plane z = 5 of cell centres, so two grid steps cross the door.
+        Map("CentreDoor");
+        Run("box 0 3.5 0 40 1 24", "box 13 1.5 5 14 3 0.3", "box -8 1.5 5 24 3 0.3", "door d 5 1.5 5 2 3 0.2",
+            "sound s 0 1 10 50 quiet", "play s", "sp log on");
+        Await(@"Sound 's' .* shut doors \d");
+        Assert.DoesNotMatch(@"shut doors [^1]", Log);
+    }
+
+    [Fact]
     public void KeepTakesShortRoutesThroughSeparateOpenings()
     {
         var search = new RouteSearch();
