@@ -80,8 +80,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
     internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
         : base(configFile, definition, defaultValue, description) => _value = (T)Clamp(defaultValue);
 
-    public event EventHandler SettingChanged;
-
     public override Type SettingType => typeof(T);
 
     public T Value
@@ -93,7 +91,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             if (Equals(_value, value)) return;
             _value = value;
             ConfigFile.Save();
-            SettingChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 

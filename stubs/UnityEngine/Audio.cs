@@ -41,8 +41,6 @@ namespace UnityEngine
             set { _keys = (Keyframe[])value.Clone(); Sort(); }
         }
 
-        public int length => _keys.Length;
-
         // Returns the key's index after the keys are put back in time order, as the engine does.
         public int MoveKey(int index, Keyframe key)
         {
@@ -79,7 +77,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => samples / (float)frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -220,11 +217,10 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) mix[i] += data[i] * gain;
         }
 
-        // Steps through the clip at its own rate against the mix rate; mono goes to both channels.
+        // Steps through the clip at its own rate against the mix rate; every clip here is mono, sent to both channels.
         private void Read(float[] data, int frames)
         {
             double step = clip.frequency / (double)AudioListener.Rate;
-            int last = clip.channels > 1 ? 1 : 0;
             for (int i = 0; i < frames; i++)
             {
                 if (_position >= clip.samples)
@@ -232,26 +228,16 @@ namespace UnityEngine
                     if (!loop) break;
                     _position %= clip.samples;
                 }
-                int at = (int)_position * clip.channels;
-                data[2 * i] = clip.data[at];
-                data[2 * i + 1] = clip.data[at + last];
+                data[2 * i] = data[2 * i + 1] = clip.data[(int)_position];
                 _position += step;
             }
             if (!loop && _position >= clip.samples) Stop();
         }
 
-        private float Rolloff(float distance)
-        {
-            switch (rolloffMode)
-            {
-                case AudioRolloffMode.Linear:
-                    return Mathf.Clamp01((maxDistance - distance) / (maxDistance - minDistance));
-                case AudioRolloffMode.Custom:
-                    return _curves[(int)AudioSourceCurveType.CustomRolloff].Evaluate(distance / maxDistance);
-                default:
-                    return minDistance / Mathf.Clamp(distance, minDistance, maxDistance);
-            }
-        }
+        // Only the game's logarithmic and the plug-in's custom rolloff are set here.
+        private float Rolloff(float distance) => rolloffMode == AudioRolloffMode.Custom
+            ? _curves[(int)AudioSourceCurveType.CustomRolloff].Evaluate(distance / maxDistance)
+            : minDistance / Mathf.Clamp(distance, minDistance, maxDistance);
 
         // The engine finds OnAudioFilterRead on any behaviour, private ones included.
         private static MethodInfo Filter(Type type)
@@ -304,13 +290,6 @@ namespace UnityEngine
                 _write = (_write + 1) % RingFrames;
             }
         }
-
-        internal static void ResetMix()
-        {
-            Array.Clear(Ring, 0, Ring.Length);
-            _write = 0;
-            Microphone.SetSignal(0f);
-        }
     }
 
     public static class Microphone
@@ -319,7 +298,6 @@ namespace UnityEngine
         private const float ToneHz = 440f;
         private static float? _level = 0f;
         private static AudioClip _clip;
-        private static bool _loop;
         private static int _position;
         private static long _written;
         private static double _carry;
@@ -339,7 +317,6 @@ namespace UnityEngine
         {
             if (_level == null || (deviceName != null && deviceName != Device)) return null;
             _clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
-            _loop = loop;
             _position = 0;
             _written = 0;
             _carry = 0;
@@ -347,8 +324,6 @@ namespace UnityEngine
         }
 
         public static void End(string deviceName) => _clip = null;
-
-        public static bool IsRecording(string deviceName) => _clip != null;
 
         public static int GetPosition(string deviceName) => _clip != null ? _position : 0;
 
@@ -362,9 +337,8 @@ namespace UnityEngine
             for (int i = 0; i < count; i++)
             {
                 _clip.data[_position] = _level.Value * (float)Math.Sin(2 * Math.PI * ToneHz * _written++ / _clip.frequency);
-                if (++_position < _clip.samples) continue;
-                if (!_loop) { End(null); return; }
-                _position = 0;
+                // The plug-in only records looping, round the clip as a ring.
+                if (++_position == _clip.samples) _position = 0;
             }
         }
     }

@@ -13,7 +13,6 @@ public class Component : Object
     public string tag { get => owner.tag; set => owner.tag = value; }
     public bool CompareTag(string tag) => owner.CompareTag(tag);
     public T GetComponent<T>() => owner.GetComponent<T>();
-    public Component GetComponent(System.Type type) => owner.GetComponent(type);
     public T[] GetComponents<T>() => owner.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
@@ -44,7 +43,6 @@ public class MonoBehaviour : Behaviour
 {
     public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
     public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-    public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, routine);
 }
 
 public sealed class Coroutine

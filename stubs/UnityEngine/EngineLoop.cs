@@ -42,19 +42,6 @@ public static class EngineLoop
         foreach (var behaviour in Behaviours()) Send(behaviour, "OnApplicationQuit");
     }
 
-    // Destroys every object, unloads every scene and zeroes time, for a fresh start.
-    public static void Reset()
-    {
-        foreach (var gameObject in Object.FindAll<GameObject>(true))
-            if (gameObject && gameObject.transform.parent == null) gameObject.DestroyHierarchy();
-        Object.ForgetAll();
-        Coroutines.Clear();
-        SceneManager.Reset();
-        Time.time = Time.deltaTime = 0;
-        Time.frameCount = 0;
-        AudioListener.ResetMix();
-    }
-
     static Behaviour[] Behaviours() => Object.Live.OfType<Behaviour>().ToArray();
 
     // Messages are found by name on the behaviour's own classes, private ones included, as the engine finds them.
@@ -151,9 +138,9 @@ public static class EngineLoop
         coroutine.done = true;
     }
 
-    internal static void StopCoroutines(Component owner, IEnumerator routine = null)
+    internal static void StopCoroutines(Component owner)
     {
         foreach (var coroutine in Coroutines)
-            if (coroutine.owner == (object)owner && (routine == null || coroutine.stack.Contains(routine))) coroutine.done = true;
+            if (coroutine.owner == (object)owner) coroutine.done = true;
     }
 }

@@ -5,7 +5,6 @@ using System.Reflection;
 
 namespace UnityEngine.Events;
 
-public delegate void UnityAction();
 public delegate void UnityAction<T0>(T0 arg0);
 
 public abstract class UnityEventBase : IInstantiateCopy
@@ -21,7 +20,6 @@ public abstract class UnityEventBase : IInstantiateCopy
     public string GetPersistentMethodName(int index) => _persistent[index].methodName;
 
     protected void AddCall(Delegate call) => _listeners.Add(call);
-    protected void RemoveCall(Delegate call) => _listeners.RemoveAll(d => d.Equals(call));
 
     // Persistent calls run first; the runtime listeners come back as a snapshot, so a listener may add or remove.
     protected Delegate[] RunPersistentCalls(Type[] argumentTypes, object[] arguments)
@@ -50,21 +48,9 @@ public abstract class UnityEventBase : IInstantiateCopy
     }
 }
 
-public class UnityEvent : UnityEventBase
-{
-    public void AddListener(UnityAction call) => AddCall(call);
-    public void RemoveListener(UnityAction call) => RemoveCall(call);
-
-    public void Invoke()
-    {
-        foreach (UnityAction call in RunPersistentCalls(Type.EmptyTypes, null)) call();
-    }
-}
-
 public class UnityEvent<T0> : UnityEventBase
 {
     public void AddListener(UnityAction<T0> call) => AddCall(call);
-    public void RemoveListener(UnityAction<T0> call) => RemoveCall(call);
 
     public void Invoke(T0 arg0)
     {

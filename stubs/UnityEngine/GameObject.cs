@@ -15,8 +15,6 @@ public sealed class GameObject : Object
     internal SceneState sceneState;
     bool _activeSelf = true;
 
-    public GameObject() : this("New Game Object") { }
-
     public GameObject(string name, params Type[] components)
     {
         this.name = name;
@@ -85,7 +83,6 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-    public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
     public T[] GetComponents<T>() => components.OfType<T>().ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 

@@ -12,16 +12,12 @@ public class Keyboard
     public KeyControl f10Key { get; } = new KeyControl("F10");
     public KeyControl f11Key { get; } = new KeyControl("F11");
 
-    // EngineLoop.Reset destroys every object and zeroes frameCount; a press made before it dies with this marker.
-    private Object _sinceReset;
-
     // Stand-in only: the key reads as pressed during the next frame the host runs.
     public void Press(string keyName)
     {
         var key = Array.Find(new[] { f9Key, f10Key, f11Key }, k => string.Equals(k.name, keyName, StringComparison.OrdinalIgnoreCase))
             ?? throw new ArgumentException("no key " + keyName);
-        if (!_sinceReset) _sinceReset = new Object { name = "Keyboard", hideFlags = HideFlags.HideAndDontSave };
-        key.Pressed = (Time.frameCount + 1, _sinceReset);
+        key.PressedFrame = Time.frameCount + 1;
     }
 }
 
@@ -30,8 +26,8 @@ public class KeyControl
     internal KeyControl(string name) => this.name = name;
 
     public string name { get; }
-    internal (int frame, Object sinceReset) Pressed;
-    public bool wasPressedThisFrame => Time.frameCount == Pressed.frame && Pressed.sinceReset;
+    internal int PressedFrame;
+    public bool wasPressedThisFrame => Time.frameCount == PressedFrame;
 }
 
 public class InputAction

@@ -42,9 +42,7 @@ public struct Vector3
     public static Vector3 zero => new Vector3(0, 0, 0);
     public static Vector3 one => new Vector3(1, 1, 1);
     public static Vector3 up => new Vector3(0, 1, 0);
-    public static Vector3 down => new Vector3(0, -1, 0);
     public static Vector3 right => new Vector3(1, 0, 0);
-    public static Vector3 left => new Vector3(-1, 0, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
     public static Vector3 back => new Vector3(0, 0, -1);
     public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
@@ -131,22 +129,6 @@ public struct Quaternion
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            float m12 = 2 * (y * z - x * w), m02 = 2 * (x * z + y * w), m22 = 1 - 2 * (x * x + y * y);
-            float m10 = 2 * (x * y + z * w), m11 = 1 - 2 * (x * x + z * z);
-            float m20 = 2 * (x * z - y * w), m00 = 1 - 2 * (y * y + z * z);
-            float ex = Mathf.Asin(Mathf.Clamp(-m12, -1, 1));
-            float ey, ez;
-            if (Mathf.Abs(m12) < 0.9999f) { ey = Mathf.Atan2(m02, m22); ez = Mathf.Atan2(m10, m11); }
-            else { ey = Mathf.Atan2(-m20, m00); ez = 0; }
-            return new Vector3(Mathf.Repeat(ex * Mathf.Rad2Deg, 360), Mathf.Repeat(ey * Mathf.Rad2Deg, 360), Mathf.Repeat(ez * Mathf.Rad2Deg, 360));
-        }
-        set => this = Euler(value);
-    }
 
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -358,9 +340,6 @@ public struct Color
     public static Color yellow => new Color(1, 0.92156863f, 0.015686275f);
     public static Color cyan => new Color(0, 1, 1);
     public static Color magenta => new Color(1, 0, 1);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-    public static Color grey => gray;
-    public static Color clear => new Color(0, 0, 0, 0);
     public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
     public static bool operator !=(Color x, Color y) => !(x == y);
     public override bool Equals(object other) => other is Color c && this == c;
@@ -387,7 +366,6 @@ public static class Mathf
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0, 1);
-    public static float Sign(float f) => f >= 0 ? 1 : -1;
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float power) => (float)Math.Exp(power);
@@ -396,9 +374,7 @@ public static class Mathf
     public static float Log10(float f) => (float)Math.Log10(f);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
     public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Floor(float f) => (float)Math.Floor(f);
     public static float Ceil(float f) => (float)Math.Ceiling(f);
     // Like the engine, halves round to the even number.
@@ -406,9 +382,7 @@ public static class Mathf
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
-    public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0, length);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0;
 
     // The engine's SmoothStep eases t (clamped) between from and to, unlike the shader one.
@@ -420,15 +394,11 @@ public static class Mathf
     }
 
     public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8);
-    public static float MoveTowards(float current, float target, float maxDelta) =>
-        Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
 }
 
 public static class Random
 {
     static System.Random _random = new System.Random();
-    public static float value => (float)_random.NextDouble();
-    // The float form includes max; the int form excludes it, as in the engine.
+    // Includes max, as in the engine.
     public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * (float)_random.NextDouble();
-    public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
 }

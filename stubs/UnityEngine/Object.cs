@@ -87,39 +87,24 @@ public class Object
         }
     }
 
-    internal static void ForgetAll()
-    {
-        PendingDestroy.Clear();
-        foreach (var obj in Live.ToArray()) obj.destroyed = true;
-        Live.Clear();
-        version++;
-    }
-
     public static void DontDestroyOnLoad(Object target)
     {
         var gameObject = target as GameObject ?? (target as Component)?.gameObject;
         if (gameObject) gameObject.transform.root.gameObject.sceneState = SceneManager.DontDestroyOnLoadScene;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original, null, true);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
-    public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
-        (T)Instantiate((Object)original, parent, instantiateInWorldSpace);
-
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
+    // Only game objects are copied here; the copy keeps the original's local pose under the new parent.
+    public static T Instantiate<T>(T original, Transform parent) where T : Object
     {
-        var source = original as GameObject ?? (original as Component)?.gameObject;
-        if (source == null) throw new ArgumentException("The Object you want to instantiate is null or not a game object or component.");
+        var source = original as GameObject;
+        if (source == null) throw new ArgumentException("The Object you want to instantiate is null or not a game object.");
         var copies = new Dictionary<Object, Object>();
         var copy = source.CopyHierarchy(copies);
         foreach (var pair in copies) CopyFields(pair.Key, pair.Value, copies);
         copy.name = source.name + "(Clone)";
-        Transform from = source.transform, to = copy.transform;
-        // In world space the copy keeps the original's world pose; otherwise its local pose under the new parent.
-        if (instantiateInWorldSpace) { to.SetParent(parent, false); to.position = from.position; to.rotation = from.rotation; }
-        else to.SetParent(parent, false);
+        copy.transform.SetParent(parent, false);
         copy.Wake();
-        return copies[original];
+        return (T)copies[original];
     }
 
     // Copies the fields a component type declares below the engine's base classes, pointing
@@ -168,6 +153,4 @@ public class Object
         return (T[])hit.found.Clone();
     }
     public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false);
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive);
-    public static T FindObjectOfType<T>() where T : Object => Components<T>(false).FirstOrDefault();
 }

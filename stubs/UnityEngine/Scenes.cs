@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement;
 
-public enum LoadSceneMode { Single, Additive }
+public enum LoadSceneMode { Single }
 
 internal sealed class SceneState
 {
@@ -34,12 +34,6 @@ public struct Scene
     public override int GetHashCode() => handle;
 }
 
-public sealed class AsyncOperation
-{
-    // Scenes load and unload at once here.
-    public bool isDone => true;
-}
-
 public static class SceneManager
 {
     static readonly List<SceneState> Loaded = new List<SceneState>();
@@ -57,7 +51,6 @@ public static class SceneManager
     public static int sceneCount => Loaded.Count;
     public static Scene GetSceneAt(int index) => new Scene(Loaded[index]);
     public static Scene GetActiveScene() => new Scene(ActiveState);
-    public static Scene GetSceneByName(string name) => new Scene(Loaded.FirstOrDefault(s => s.name == name));
 
     static SceneState Add(string name)
     {
@@ -66,44 +59,14 @@ public static class SceneManager
         return state;
     }
 
-    // Loads at once (the engine waits for the next frame): Single unloads every other scene first.
+    // Loads at once (the engine waits for the next frame), unloading every other scene first.
     public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
     {
-        if (mode == LoadSceneMode.Additive)
-        {
-            sceneLoaded?.Invoke(new Scene(Add(sceneName)), mode);
-            return;
-        }
         var old = _active;
         foreach (var state in Loaded.ToArray()) Unload(state);
         _active = Add(sceneName);
         activeSceneChanged?.Invoke(new Scene(old), new Scene(_active));
         sceneLoaded?.Invoke(new Scene(_active), mode);
-    }
-
-    public static bool SetActiveScene(Scene scene)
-    {
-        if (!scene.IsValid() || scene.state == DontDestroyOnLoadScene) return false;
-        var old = ActiveState;
-        if (old == scene.state) return true;
-        _active = scene.state;
-        activeSceneChanged?.Invoke(new Scene(old), scene);
-        return true;
-    }
-
-    public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-
-    public static AsyncOperation UnloadSceneAsync(Scene scene)
-    {
-        // As in the engine, the last loaded scene can't be unloaded.
-        if (!scene.IsValid() || !Loaded.Contains(scene.state) || Loaded.Count == 1) return null;
-        Unload(scene.state);
-        if (_active == scene.state)
-        {
-            _active = Loaded[0];
-            activeSceneChanged?.Invoke(scene, new Scene(_active));
-        }
-        return new AsyncOperation();
     }
 
     // Destroys the scene's objects and sends sceneUnloaded.
@@ -113,15 +76,5 @@ public static class SceneManager
         state.loaded = false;
         Loaded.Remove(state);
         sceneUnloaded?.Invoke(new Scene(state));
-    }
-
-    // Back to no scenes and no listeners, for a fresh start.
-    internal static void Reset()
-    {
-        Loaded.Clear();
-        _active = null;
-        activeSceneChanged = null;
-        sceneLoaded = null;
-        sceneUnloaded = null;
     }
 }

@@ -28,12 +28,7 @@ public class Transform : Component, IEnumerable
         set => _localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    // Like the engine's, exact only while no parent is both rotated and unevenly scaled.
-    public Vector3 lossyScale => parent == null ? _localScale : Vector3.Scale(parent.lossyScale, _localScale);
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
+    public Vector3 forward => rotation * Vector3.forward;
 
     public Matrix4x4 localToWorldMatrix
     {
@@ -45,11 +40,10 @@ public class Transform : Component, IEnumerable
     }
 
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-    public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
     public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
     public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
-    public Transform parent { get => parentTransform; set => SetParent(value, true); }
+    public Transform parent => parentTransform;
     public Transform root => parent == null ? this : parent.root;
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
@@ -74,14 +68,11 @@ public class Transform : Component, IEnumerable
         return at;
     }
 
-    public void SetParent(Transform parent) => SetParent(parent, true);
-
+    // Only worldPositionStays false is called for: the local pose is kept under the new parent.
     public void SetParent(Transform parent, bool worldPositionStays)
     {
         if (parent == parentTransform) return;
         if (parent != null && parent.IsChildOf(this)) throw new System.InvalidOperationException("A transform can't be parented under itself or its children.");
-        Vector3 worldPosition = position, scale = lossyScale;
-        Quaternion worldRotation = rotation;
         if (parentTransform != null)
         {
             // Off its parent, an object stays in the scene it was in.
@@ -91,13 +82,6 @@ public class Transform : Component, IEnumerable
         parentTransform = parent;
         parent?.children.Add(this);
         version++;
-        if (worldPositionStays)
-        {
-            position = worldPosition;
-            rotation = worldRotation;
-            var parentScale = parent == null ? Vector3.one : parent.lossyScale;
-            _localScale = new Vector3(scale.x / parentScale.x, scale.y / parentScale.y, scale.z / parentScale.z);
-        }
         EngineLoop.RefreshTree(this);
     }
 
