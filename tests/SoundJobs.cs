@@ -74,8 +74,10 @@ public class SoundJobs : World
         Run("open d");
         Frames(2);
         var mark = Log.Length;
-        Frames(1.5f);
-        Assert.DoesNotContain("shut doors", Log.Substring(mark));
+        Until(() => Log.Substring(mark).Contains("Sound 's' "));
+        var opened = Log.Substring(mark);
+        Assert.Contains("Sound 's' ", opened);
+        Assert.DoesNotContain("shut doors", opened);
         var db = 20 * Math.Log10(Height("s") / shut);
         Assert.InRange(db, 10, 16);
     }
@@ -102,6 +104,8 @@ public class SoundJobs : World
         // Its 1/8 fade at 8 m, less WallDb and WallDbPerMetre for one wall 0.3 m thick.
         var expected = 1f / 8 * Mathf.Pow(10f, -(15f + 15f * 0.3f) / 20f);
         Assert.InRange(Height("s"), expected * 0.95f, expected * 1.05f);
+        // Under the wall's 1200 Hz / (1 + 2 × 0.3).
+        Assert.InRange(After(Run("show s"), "low-pass on"), 740, 760);
     }
 
     [Fact]
