@@ -23,7 +23,6 @@ public sealed class GameObject : Object
         foreach (var type in components) AddComponent(type);
     }
 
-    public GameObject gameObject => this;
     public Transform transform => (Transform)components[0];
     public string tag { get; set; } = "Untagged";
     public int layer { get; set; }

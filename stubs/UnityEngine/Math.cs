@@ -9,19 +9,11 @@ public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public static Vector2 zero => new Vector2(0, 0);
-    public static Vector2 one => new Vector2(1, 1);
     public float magnitude => Mathf.Sqrt(x * x + y * y);
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).magnitude < 1e-5f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
     public override bool Equals(object other) => other is Vector2 v && x == v.x && y == v.y;
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
@@ -31,7 +23,6 @@ public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) : this(x, y, 0) { }
 
     public float this[int index]
     {
@@ -44,7 +35,6 @@ public struct Vector3
     public static Vector3 up => new Vector3(0, 1, 0);
     public static Vector3 right => new Vector3(1, 0, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
-    public static Vector3 back => new Vector3(0, 0, -1);
     public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
     public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
@@ -99,11 +89,6 @@ public struct Vector3Int : IEquatable<Vector3Int>
 {
     public int x, y, z;
     public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
-    public static Vector3Int zero => new Vector3Int(0, 0, 0);
-    public static Vector3Int one => new Vector3Int(1, 1, 1);
-    public static Vector3Int operator +(Vector3Int a, Vector3Int b) => new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z);
-    public static Vector3Int operator -(Vector3Int a, Vector3Int b) => new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
     public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
     public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
     public bool Equals(Vector3Int other) => this == other;
@@ -128,37 +113,6 @@ public struct Quaternion
     // The engine turns about z, then x, then y.
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-    public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
-    {
-        Vector3 f = forward.normalized;
-        if (f == Vector3.zero) return identity;
-        Vector3 r = Vector3.Cross(upwards, f).normalized;
-        // Looking straight along the up vector: any right angle will do.
-        if (r == Vector3.zero) r = Vector3.Cross(Mathf.Abs(f.x) < 0.9f ? Vector3.right : Vector3.forward, f).normalized;
-        Vector3 u = Vector3.Cross(f, r);
-        // Columns of the rotation matrix are r, u, f.
-        float trace = r.x + u.y + f.z;
-        if (trace > 0)
-        {
-            float s = Mathf.Sqrt(trace + 1) * 2;
-            return new Quaternion((u.z - f.y) / s, (f.x - r.z) / s, (r.y - u.x) / s, 0.25f * s);
-        }
-        if (r.x > u.y && r.x > f.z)
-        {
-            float s = Mathf.Sqrt(1 + r.x - u.y - f.z) * 2;
-            return new Quaternion(0.25f * s, (u.x + r.y) / s, (f.x + r.z) / s, (u.z - f.y) / s);
-        }
-        if (u.y > f.z)
-        {
-            float s = Mathf.Sqrt(1 + u.y - r.x - f.z) * 2;
-            return new Quaternion((u.x + r.y) / s, 0.25f * s, (f.y + u.z) / s, (f.x - r.z) / s);
-        }
-        float t = Mathf.Sqrt(1 + f.z - r.x - u.y) * 2;
-        return new Quaternion((f.x + r.z) / t, (f.y + u.z) / t, 0.25f * t, (r.y - u.x) / t);
-    }
 
     public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
@@ -300,7 +254,6 @@ public struct Bounds
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
     public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
     public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
-    public void Expand(Vector3 amount) => extents += amount * 0.5f;
 
     public bool Contains(Vector3 p) =>
         p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
@@ -315,17 +268,11 @@ public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public Vector2 position { get => new Vector2(x, y); set { x = value.x; y = value.y; } }
-    public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
     public Vector2 center => new Vector2(x + width / 2, y + height / 2);
-    public Vector2 min => new Vector2(xMin, yMin);
-    public Vector2 max => new Vector2(xMax, yMax);
     public float xMin => Mathf.Min(x, x + width);
     public float xMax => Mathf.Max(x, x + width);
     public float yMin => Mathf.Min(y, y + height);
     public float yMax => Mathf.Max(y, y + height);
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
@@ -352,7 +299,6 @@ public static class Mathf
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public static readonly float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => Math.Abs(f);
@@ -370,12 +316,10 @@ public static class Mathf
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float power) => (float)Math.Exp(power);
     public static float Log(float f) => (float)Math.Log(f);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
     public static float Log10(float f) => (float)Math.Log10(f);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Floor(float f) => (float)Math.Floor(f);
     public static float Ceil(float f) => (float)Math.Ceiling(f);
     // Like the engine, halves round to the even number.
     public static float Round(float f) => (float)Math.Round(f);
