@@ -38,11 +38,12 @@ public class SoundJobs : World
     {
         Walled(false);
         Run("sound s 0 1 10 50 quiet", "play s", "sp log on");
-        Await(@"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\)");
-        var level = Height("s");
+        // A found route, not the guess made while the grid is building.
+        Await(@"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\),");
+        var level = Steady(() => Height("s"));
         Assert.InRange(After(Run("show s"), "low-pass on"), 1000, 19800);
         Run("move s 2 1 10");
-        Frames(1);
+        Until(() => Height("s") != level);
         Assert.NotEqual(level, Height("s"));
     }
 
@@ -52,11 +53,12 @@ public class SoundJobs : World
         Walled(true);
         Run("sound s 0 1 10 50 quiet", "play s", "sp log on");
         Await(@"Sound 's' .*Route [0-9.]+ m turn .* \+ [0-9.]+ m turn");
-        Frames(0.5f);
-        var two = Height("s");
+        var two = Steady(() => Height("s"));
+        var mark = Log.Length;
         Walled(false, false);
         Run("sound s 0 1 10 50 quiet", "play s");
-        Frames(3);
+        Await(@"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\),", mark);
+        Until(() => two > 1.2f * Height("s"));
         Assert.True(two > 1.2f * Height("s"), $"two doorways {two}, one {Height("s")}");
     }
 
@@ -68,17 +70,12 @@ public class SoundJobs : World
         Run("door d 5 1.5 5.5 2 3 0.2", "sound s 0 1 10 50 quiet", "play s", "sp log on");
         Await(@"Route doors: 1 doors, \d+ grid steps");
         Await(@"Sound 's' .* shut doors 1");
-        Frames(0.5f);
-        var shut = Height("s");
+        var shut = Steady(() => Height("s"));
         Assert.InRange(After(Run("show s"), "low-pass on"), 250, 1010);
-        Run("open d");
-        Frames(2);
         var mark = Log.Length;
-        Until(() => Log.Substring(mark).Contains("Sound 's' "));
-        var opened = Log.Substring(mark);
-        Assert.Contains("Sound 's' ", opened);
-        Assert.DoesNotContain("shut doors", opened);
-        var db = 20 * Math.Log10(Height("s") / shut);
+        Run("open d");
+        Await(@"Sound 's' (?!.*shut doors)", mark);
+        var db = 20 * Math.Log10(Steady(() => Height("s")) / shut);
         Assert.InRange(db, 10, 16);
     }
 
@@ -100,12 +97,12 @@ public class SoundJobs : World
         Room();
         Run("player me 0 1 -8 local", "sound s 0 1 0 50 quiet", "play s", "sp log on");
         Await(@"Sound 's' .*no Route, walls 1 / 0\.30 m");
-        Frames(0.5f);
+        var cutoff = Steady(() => After(Run("show s"), "low-pass on"));
         // Its 1/8 fade at 8 m, less WallDb and WallDbPerMetre for one wall 0.3 m thick.
         var expected = 1f / 8 * Mathf.Pow(10f, -(15f + 15f * 0.3f) / 20f);
         Assert.InRange(Height("s"), expected * 0.95f, expected * 1.05f);
         // Under the wall's 1200 Hz / (1 + 2 × 0.3).
-        Assert.InRange(After(Run("show s"), "low-pass on"), 740, 760);
+        Assert.InRange(cutoff, 740, 760);
     }
 
     [Fact]

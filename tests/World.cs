@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -84,19 +85,42 @@ public abstract class World
     }
 
     /// <summary>
-    /// Runs frames until the plug-in has logged a line matching the pattern, for what waits on the
-    /// route search thread and the once-a-second log; fails after that many seconds of game time.
+    /// Runs frames until the plug-in has logged a line matching the pattern, from that place in the
+    /// test's log on, for what waits on the route search thread and the once-a-second log; fails
+    /// when Until gives up.
     /// </summary>
-    protected void Await(string pattern)
+    protected void Await(string pattern, int from = 0)
     {
-        Until(() => Regex.IsMatch(Log, pattern));
-        Assert.Matches(pattern, Log);
+        Until(() => Regex.IsMatch(Log.Substring(from), pattern));
+        Assert.Matches(pattern, Log.Substring(from));
     }
 
-    /// <summary>Runs frames until the condition holds, or for six seconds of game time.</summary>
+    /// <summary>
+    /// The one bound of every wait on the grid build and the route search. They run on threads in
+    /// real time while Frames runs game time far faster, so a busy machine can spend six seconds of
+    /// game time before they answer.
+    /// </summary>
+    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
+
+    /// <summary>
+    /// Runs frames until the condition holds, or until both six seconds of game time and Patience
+    /// of real time have passed.
+    /// </summary>
     protected static void Until(Func<bool> done)
     {
-        for (var waited = 0f; waited < 6 && !done(); waited += 0.1f) Frames(0.1f);
+        var clock = Stopwatch.StartNew();
+        for (var waited = 0f; !done() && (waited < 6 || clock.Elapsed < Patience); waited += 0.1f) Frames(0.1f);
+    }
+
+    /// <summary>
+    /// Runs frames until a reading holds still over a tenth of a second, as a level or a cutoff does
+    /// once it has eased to what the route search set, and returns it.
+    /// </summary>
+    protected static float Steady(Func<float> read)
+    {
+        var last = float.NaN;
+        Until(() => last == (last = read()));
+        return last;
     }
 
     /// <summary>A number that follows a text in what a command printed, such as "curve height".</summary>
