@@ -10,6 +10,9 @@ namespace Tests;
 /// <summary>The jobs of shared/JOBS.md that shape sounds in a map, one test each, run as that list says.</summary>
 public class SoundJobs : World
 {
+    /// <summary>A line of the sound 's' with one route the search found, not the guess made while the grid is building.</summary>
+    private const string FoundRoute = @"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\),";
+
     [Fact]
     public void Job01_PluginLoads()
     {
@@ -38,8 +41,7 @@ public class SoundJobs : World
     {
         Walled(false);
         Run("sound s 0 1 10 50 quiet", "play s", "sp log on");
-        // A found route, not the guess made while the grid is building.
-        Await(@"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\),");
+        Await(FoundRoute);
         var level = Steady(() => Height("s"));
         Assert.InRange(After(Run("show s"), "low-pass on"), 1000, 19800);
         Run("move s 2 1 10");
@@ -57,7 +59,7 @@ public class SoundJobs : World
         var mark = Log.Length;
         Walled(false, false);
         Run("sound s 0 1 10 50 quiet", "play s");
-        Await(@"Sound 's' .*Route [0-9.]+ m turn [0-9]+ deg detour [0-9.]+ m \(-[0-9.]+ dB, [0-9]+ Hz\),", mark);
+        Await(FoundRoute, mark);
         Until(() => two > 1.2f * Height("s"));
         Assert.True(two > 1.2f * Height("s"), $"two doorways {two}, one {Height("s")}");
     }
