@@ -785,9 +785,11 @@ public sealed class Host
         for (var frame = 0; frame < 180; frame++)
         {
             Step();
-            if (answer.Wait(50) && answer.Result != null) return answer.Result;
+            answer.Wait(50);
             if (answer.IsCompleted) break;
         }
+        // Checked once the loop ends, so an answer that came just after a wait timed out is kept.
+        if (answer.IsCompleted && answer.Result != null) return answer.Result;
         // A connection that gave no answer is dropped, so the next command starts afresh.
         _debug.Dispose();
         _debug = null;
