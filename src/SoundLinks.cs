@@ -51,12 +51,13 @@ internal sealed class SoundLinks
         if (grid == null || !grid.Ready) { if (Current.Length > 0) Current = new Link[0]; return; }
 
         // Cells are indices into one grid, so a new grid drops the old teleporters and forces a
-        // rescan.
+        // rescan and a refresh now, before Current is read with the old grid's cells.
         if (grid != _grid)
         {
             _grid = grid;
             _teleporters.Clear();
             _nextTeleporterScan = 0;
+            _nextRefresh = 0;
         }
 
         if (now < _nextRefresh) return;
