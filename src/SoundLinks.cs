@@ -43,7 +43,7 @@ internal sealed class SoundLinks
         _nextTeleporterScan = 0;
     }
 
-    /// <summary>The other end of every way out of this map, as grid cells, refreshed every <see cref="RefreshSeconds"/>.</summary>
+    /// <summary>The other end of every way out of this map, as grid cells, refreshed every <see cref="RefreshSeconds"/> and at once for a new grid.</summary>
     public void Update(NavGrid grid, float now)
     {
         // Without a ready grid there are no links, since every link is given in cells of that
