@@ -765,9 +765,9 @@ namespace SoundPropagation
 
                 if (clear)
                 {
-                    // A straight route arrives from the sound itself, and 22000 Hz means no corner
+                    // A straight route arrives from the sound itself, and OpenHz means no corner
                     // filtering.
-                    _cand[n] = new RouteInfo { Length = Vector3.Distance(sound, listener), Straight = true, Arrival = sound, DiffHz = 22000f };
+                    _cand[n] = new RouteInfo { Length = Vector3.Distance(sound, listener), Straight = true, Arrival = sound, DiffHz = SoundModel.OpenHz };
                     _candPoints[n].Clear(); _candPoints[n].Add(sound); _candPoints[n].Add(listener);
                     n++;
                 }
@@ -953,7 +953,7 @@ namespace SoundPropagation
             }
 
             SoundSettings s = Plugin.Settings;
-            route = new RouteInfo { ShutDoors = shutDoors, Links = _chainJumps.Count, DiffHz = 22000f };
+            route = new RouteInfo { ShutDoors = shutDoors, Links = _chainJumps.Count, DiffHz = SoundModel.OpenHz };
 
             float turnFreq = 0f;
             Vector3 prev = Vector3.zero;
@@ -992,7 +992,7 @@ namespace SoundPropagation
             }
 
             // Harmonic combination of the corners' cutoffs.
-            if (turnFreq > 0f) route.DiffHz = Mathf.Clamp(1f / turnFreq, 250f, 22000f);
+            if (turnFreq > 0f) route.DiffHz = Mathf.Clamp(1f / turnFreq, SoundModel.MinHz, SoundModel.OpenHz);
 
             // The point before the listener, where the sound comes into the listener's space.
             route.Arrival = _pulled.Count >= 2 ? _pulled[_pulled.Count - 2] : _pulled[0];

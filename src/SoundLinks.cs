@@ -149,7 +149,7 @@ internal sealed class SoundLinks
     public static float DimensionMuffle(GameObject source, out float cutoffHz)
     {
         // Full range unless Portal Gun reports muffling.
-        cutoffHz = 22000f;
+        cutoffHz = SoundModel.OpenHz;
         if (!_muffleLooked)
         {
             _muffleLooked = true;

@@ -65,7 +65,7 @@ internal sealed class SoundRuntime : MonoBehaviour
         public AudioLowPassFilter LowPass;
         public AudioHighPassFilter HighPass;
         public SoundEcho Echo;
-        public float Cutoff = 22000f;
+        public float Cutoff = SoundModel.OpenHz;
 
         // Our perception of it, smoothed once a frame from the route geometry.
         public float Far;
@@ -382,7 +382,7 @@ internal sealed class SoundRuntime : MonoBehaviour
         // Heard from the other dimension: quieter and duller.
         float otherLevel = SoundLinks.DimensionMuffle(e.Go, out float otherCutoff);
 
-        float loudest = -1f, cutoff = 22000f; float pan = 0f;
+        float loudest = -1f, cutoff = SoundModel.OpenHz; float pan = 0f;
         bool carries = false, voice = false;
         foreach (var g in e.Sounds)
         {
@@ -407,10 +407,10 @@ internal sealed class SoundRuntime : MonoBehaviour
         // The mask's cutoff moves geometrically from 22 kHz down to MaskCutoffHz as the mask goes
         // from 0 to 1. With 2200 Hz and a mask of 0.5 it is about 6960 Hz.
         if (showed) cutoff = Mathf.Min(cutoff,
-            22000f * Mathf.Pow(Plugin.Settings.MaskCutoffHz.Value / 22000f, _mask));
+            SoundModel.OpenHz * Mathf.Pow(Plugin.Settings.MaskCutoffHz.Value / SoundModel.OpenHz, _mask));
 
         // A door's own sound is never muffled.
-        if (e.IsDoor) cutoff = 22000f;
+        if (e.IsDoor) cutoff = SoundModel.OpenHz;
         if (otherLevel < 1f) cutoff = Mathf.Min(cutoff, otherCutoff);
 
         Aim(e, in geo, ear, pan, _loudestEnergy, started, blend);
@@ -639,7 +639,7 @@ internal sealed class SoundRuntime : MonoBehaviour
         {
             // No wall and no search: the straight line is the route.
             geo.Routes = 1;
-            geo.R0 = new RouteInfo { Length = geo.Straight, Straight = true, Arrival = at, DiffHz = 22000f };
+            geo.R0 = new RouteInfo { Length = geo.Straight, Straight = true, Arrival = at, DiffHz = SoundModel.OpenHz };
             if (routes != null) { routes[0].Add(at); routes[0].Add(ear); }
         }
         else if (!grid) GuessRoute(ref geo, at);
@@ -917,7 +917,7 @@ internal sealed class SoundRuntime : MonoBehaviour
         }
         if (e.LowPass.enabled == open) e.LowPass.enabled = !open;
         // The cutoff is never set below 250 Hz.
-        if (!open) e.LowPass.cutoffFrequency = Mathf.Max(250f, e.Cutoff);
+        if (!open) e.LowPass.cutoffFrequency = Mathf.Max(SoundModel.MinHz, e.Cutoff);
     }
 
     private static void Restore(Emitter e)
@@ -949,7 +949,7 @@ internal sealed class SoundRuntime : MonoBehaviour
         e.Far = 0;
         e.Redirect = 0;
         if (e.Echo) { e.Echo.Far = 0; e.Echo.Playing = false; }
-        e.Cutoff = 22000f;
+        e.Cutoff = SoundModel.OpenHz;
         e.WasPlaying = false;
     }
 
