@@ -122,7 +122,7 @@ internal static class PlayerVolumeRows
             var gain = voice.GetComponent<VoiceGain>();
             if (!gain) gain = voice.AddComponent<VoiceGain>();
             // Takes a percent and clamps it to the slider's range: 150 gives 1.5, and 300 gives 2.
-            gain.Target = Mathf.Clamp(percent / 100f, 0f, 2f);
+            gain.Target = Mathf.Clamp(percent / 100f, 0f, PlayerVolumes.Max);
             // Also turns RMS measuring on.
             PlayerVolumeRuntime.ResetRms();
             return $"ok test voice gain {gain.Target * 100f:0}%";
@@ -211,7 +211,7 @@ internal static class PlayerVolumeRows
         // A fresh event drops any listeners that came over from the options slider.
         s.onValueChanged = new Slider.SliderEvent();
         s.minValue = 0f;
-        s.maxValue = 2f;
+        s.maxValue = PlayerVolumes.Max;
         s.wholeNumbers = false;
         s.direction = Slider.Direction.LeftToRight;
         // Lays out the canvases so the mute button's corners match the current layout.

@@ -23,7 +23,7 @@ internal static class PlayerVolumes
 
     public static void Load()
     {
-        _file = Path.Combine(Paths.ConfigPath, "teltedor.straftat.soundpropagation.playervolumes.txt");
+        _file = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".playervolumes.txt");
         try
         {
             if (!File.Exists(_file)) return;

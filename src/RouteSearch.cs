@@ -37,6 +37,7 @@ namespace SoundPropagation
         // How long a place a sound came out at keeps getting its own search.
         private const float OpeningSeconds = 3f;
 
+        // Cells this close to the listener are never blocked.
         private const float KeepNearEar = 1.5f;
 
         // Indices into a set's fields.
@@ -519,9 +520,6 @@ namespace SoundPropagation
             int y0 = Mathf.FloorToInt(p.y - r), y1 = Mathf.CeilToInt(p.y + r);
             int z0 = Mathf.FloorToInt(p.z - r), z1 = Mathf.CeilToInt(p.z + r);
 
-            // Cells this close to the listener are never blocked.
-            const float EarSafe = 1.5f;
-
             for (int y = y0; y <= y1; y++)
                 for (int z = z0; z <= z1; z++)
                     for (int x = x0; x <= x1; x++)
@@ -532,7 +530,7 @@ namespace SoundPropagation
                         int i = grid.Index(x, y, z);
                         // Keeps the cells round the ear open, so an opening near the listener
                         // cannot cut every route off at its end.
-                        if ((grid.Centre(i) - _jobListener).sqrMagnitude < EarSafe * EarSafe) continue;
+                        if ((grid.Centre(i) - _jobListener).sqrMagnitude < KeepNearEar * KeepNearEar) continue;
                         _block[i] = _blockGen;
                     }
         }

@@ -107,10 +107,10 @@ internal sealed class SoundRuntime : MonoBehaviour
     /// <summary>
     /// Up to three routes per emitter, matching Routes.
     /// </summary>
-    private readonly RouteInfo[] _routeScratch = new RouteInfo[3];
-    private readonly float[] _fades = new float[3];
-    private readonly float[] _energy = new float[3];
-    private readonly float[] _loudestEnergy = new float[3];
+    private readonly RouteInfo[] _routeScratch = new RouteInfo[RouteSearch.MaxRoutes];
+    private readonly float[] _fades = new float[RouteSearch.MaxRoutes];
+    private readonly float[] _energy = new float[RouteSearch.MaxRoutes];
+    private readonly float[] _loudestEnergy = new float[RouteSearch.MaxRoutes];
     /// <summary>
     /// Filled in Update, and written again in LateUpdate after the game's writes.
     /// </summary>
@@ -401,7 +401,7 @@ internal sealed class SoundRuntime : MonoBehaviour
             // The level jumps on a start or on first shaping, and is smoothed otherwise.
             g.Volume = started || !g.Shaped ? gain : Mathf.Lerp(g.Volume, gain, blend);
             // The loudest playing source decides the emitter's cutoff, pan and route energies.
-            if (gain > loudest) { loudest = gain; cutoff = c; pan = p; Array.Copy(_energy, _loudestEnergy, 3); }
+            if (gain > loudest) { loudest = gain; cutoff = c; pan = p; Array.Copy(_energy, _loudestEnergy, RouteSearch.MaxRoutes); }
         }
 
         // The mask's cutoff moves geometrically from 22 kHz down to MaskCutoffHz as the mask goes
