@@ -140,7 +140,7 @@ internal sealed class SoundEcho : MonoBehaviour
         var far = FarWet / wet;
         // The level is in millibels, clamped to the filter's range. Wet of 1.5 or more gives about
         // -92, and wet of 0.5 gives about -1046.
-        var room = Mathf.Clamp(2000f * Mathf.Log10(Mathf.Min(1.5f, wet) * SmoothSeconds), -10000f, 0f);
+        var room = Mathf.Clamp(2000f * Mathf.Log10(Mathf.Min(1.5f, wet) * 0.6f), -10000f, 0f);
 
         // The more of the reverb is the far tail, the longer its decay, the later and weaker its reflections and the darker its top.
         var decay = Mathf.Lerp(_decay, FarDecay, far);

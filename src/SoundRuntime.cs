@@ -488,11 +488,11 @@ internal sealed class SoundRuntime : MonoBehaviour
         if (!view) foreach (var route in e.Routes) route.Clear();
 
         // How much longer the route is than the straight line, for the travel time.
-        Geometry g2 = e.Geo;
+        Geometry geo = e.Geo;
         // The straight distance is floored at 0.1 so a source on the ear cannot divide by zero.
         // Without a route the ratio is 1.
-        e.RouteRatio = g2.HasRoute ? g2.R0.Length / Mathf.Max(SmoothSeconds, g2.Straight) : 1f;
-        MaskFrom(e, in g2);
+        e.RouteRatio = geo.HasRoute ? geo.R0.Length / Mathf.Max(0.1f, geo.Straight) : 1f;
+        MaskFrom(e, in geo);
     }
 
     /// <summary>
