@@ -375,14 +375,14 @@ internal sealed class SoundRuntime : MonoBehaviour
         geo.Straight = straight;
         // The masker never masks itself. A loud sound started within MaskTogetherSeconds of the
         // masker is heard alongside it, not under it.
-        bool showed = _mask > 0 && e != _maskBy &&
+        bool masked = _mask > 0 && e != _maskBy &&
                       (!IsLoud(e) || Mathf.Abs(e.StartedAt - _maskStartedAt) >= MaskTogetherSeconds);
-        float mask = showed ? SoundModel.Gain(-Plugin.Settings.MaskDb.Value * _mask) : 1f;
+        float mask = masked ? SoundModel.Gain(-Plugin.Settings.MaskDb.Value * _mask) : 1f;
 
         // Heard from the other dimension: quieter and duller.
         float otherLevel = SoundLinks.DimensionMuffle(e.Go, out float otherCutoff);
 
-        float loudest = -1f, cutoff = SoundModel.OpenHz; float pan = 0f;
+        float loudest = -1f, cutoff = SoundModel.OpenHz; float routeShare = 0f;
         bool carries = false, voice = false;
         foreach (var g in e.Sounds)
         {
@@ -395,25 +395,25 @@ internal sealed class SoundRuntime : MonoBehaviour
 
             for (int r = 0; r < geo.Routes; r++) _fades[r] = Fade(g, geo.Route(r).Length);
             SoundModel.Hear(in geo, _fades, Fade(g, geo.Straight), g.Class, Plugin.Settings, _energy,
-                out float gain, out float c, out float p);
+                out float gain, out float sourceCutoff, out float share);
             gain *= mask * otherLevel;
 
             // The level jumps on a start or on first shaping, and is smoothed otherwise.
             g.Volume = started || !g.Shaped ? gain : Mathf.Lerp(g.Volume, gain, blend);
-            // The loudest playing source decides the emitter's cutoff, pan and route energies.
-            if (gain > loudest) { loudest = gain; cutoff = c; pan = p; Array.Copy(_energy, _loudestEnergy, RouteSearch.MaxRoutes); }
+            // The loudest playing source decides the emitter's cutoff, route share and route energies.
+            if (gain > loudest) { loudest = gain; cutoff = sourceCutoff; routeShare = share; Array.Copy(_energy, _loudestEnergy, RouteSearch.MaxRoutes); }
         }
 
         // The mask's cutoff moves geometrically from 22 kHz down to MaskCutoffHz as the mask goes
         // from 0 to 1. With 2200 Hz and a mask of 0.5 it is about 6960 Hz.
-        if (showed) cutoff = Mathf.Min(cutoff,
+        if (masked) cutoff = Mathf.Min(cutoff,
             SoundModel.OpenHz * Mathf.Pow(Plugin.Settings.MaskCutoffHz.Value / SoundModel.OpenHz, _mask));
 
         // A door's own sound is never muffled.
         if (e.IsDoor) cutoff = SoundModel.OpenHz;
         if (otherLevel < 1f) cutoff = Mathf.Min(cutoff, otherCutoff);
 
-        Aim(e, in geo, ear, pan, _loudestEnergy, started, blend);
+        Aim(e, in geo, ear, routeShare, _loudestEnergy, started, blend);
 
         // Every playing source gets the result.
         foreach (var g in e.Sounds) if (g.Playing) Apply(g, e);
@@ -566,10 +566,10 @@ internal sealed class SoundRuntime : MonoBehaviour
     /// </summary>
     private static void OwnEcho(Emitter e, float now)
     {
-        bool talking = false;
-        foreach (var g in e.Sounds) talking |= g.Source && g.Source.isPlaying
+        bool loud = false;
+        foreach (var g in e.Sounds) loud |= g.Source && g.Source.isPlaying
             && g.Class == SoundClass.Loud && !g.IsVoice;
-        if (!talking) return; // nothing loud is playing
+        if (!loud) return; // nothing loud is playing
 
         if (now >= e.OwnCheckAt)
         {
@@ -852,9 +852,8 @@ internal sealed class SoundRuntime : MonoBehaviour
         if (_knownSources.Add(src.GetInstanceID())) Track(src, false);
         if (_byObject.TryGetValue(src.gameObject.GetInstanceID(), out var e) && !e.Held && !e.WasPlaying)
         {
-            float now = Time.unscaledTime;
             // A blend of 1 makes the first shaping immediate.
-            Hear(e, EarOverride ?? Listener.transform.position, now, 1f, ViewOn);
+            Hear(e, EarOverride ?? Listener.transform.position, Time.unscaledTime, 1f, ViewOn);
         }
     }
 
@@ -1135,7 +1134,7 @@ internal sealed class SoundRuntime : MonoBehaviour
         Plugin.Log.LogInfo($"Sound class: '{e.Name}' ({snd.Mode} rolloff, {snd.Min:0.#}-{snd.Max:0.#} m) is {Word(snd.Class)}: {snd.Why}");
     }
 
-    private static string Named(string list, string a, string b, string c)
+    private static string Named(string list, string name, string root, string clip)
     {
         if (string.IsNullOrWhiteSpace(list)) return null;
         foreach (var part in list.Split(','))
@@ -1143,7 +1142,7 @@ internal sealed class SoundRuntime : MonoBehaviour
             string p = part.Trim();
             // Case-insensitive substring match against the emitter, root or clip name. Returns the
             // first entry that hits.
-            if (p.Length > 0 && (Has(a, p) || Has(b, p) || Has(c, p))) return p;
+            if (p.Length > 0 && (Has(name, p) || Has(root, p) || Has(clip, p))) return p;
         }
         return null;
     }
@@ -1261,19 +1260,19 @@ internal sealed class SoundRuntime : MonoBehaviour
         // The line describes the loudest playing source.
         foreach (var s in e.Sounds) if (s.Playing && (best == null || s.Volume > best.Volume)) best = s;
 
-        var r0s = new StringBuilder();
+        var routes = new StringBuilder();
         for (int i = 0; i < g.Routes; i++)
         {
             var rt = g.Route(i);
-            r0s.Append(i == 0 ? "Route " : " + ");
-            r0s.Append(rt.Straight
+            routes.Append(i == 0 ? "Route " : " + ");
+            routes.Append(rt.Straight
                 ? $"straight {rt.Length:0.0} m"
                 : $"{rt.Length:0.0} m turn {rt.Turn:0} deg detour {rt.Detour:0.00} m (-{rt.DiffDb:0.0} dB, {rt.DiffHz:0} Hz)");
-            if (rt.Links > 0) r0s.Append($" via {rt.Links} link{(rt.Links > 1 ? "s" : "")}");
-            if (rt.ShutDoors > 0) r0s.Append($" shut doors {rt.ShutDoors}");
+            if (rt.Links > 0) routes.Append($" via {rt.Links} link{(rt.Links > 1 ? "s" : "")}");
+            if (rt.ShutDoors > 0) routes.Append($" shut doors {rt.ShutDoors}");
         }
-        if (g.RouteIsGuess) r0s.Append(" (guessed: grid not ready, or past its edge)");
-        string route = g.HasRoute ? r0s.ToString() : "no Route";
+        if (g.RouteIsGuess) routes.Append(" (guessed: grid not ready, or past its edge)");
+        string route = g.HasRoute ? routes.ToString() : "no Route";
         string walls = g.Walls == 0
             ? "no walls"
             : $"walls {g.Walls} / {g.WallMetres:0.00} m";
@@ -1296,7 +1295,6 @@ internal sealed class SoundRuntime : MonoBehaviour
 
     private void LogSounds()
     {
-        // At most 16 lines each time.
         int lines = 0;
         foreach (var e in _emitters)
         {
