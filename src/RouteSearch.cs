@@ -62,7 +62,7 @@ namespace SoundPropagation
         // Each search is built into _back and swapped with _front once it
         // completes, so readers never touch a set that is still being filled.
 
-        private readonly System.Threading.Thread _thread;
+        private readonly Thread _thread;
         /// <summary>
         /// True from the moment the job fields are written until the worker has swapped or failed.
         /// Request does nothing while it is set, so the job fields never change under a running
@@ -146,7 +146,7 @@ namespace SoundPropagation
             /// The field whose Next to follow after crossing a link: Main for the link-only search,
             /// itself otherwise.
             /// </summary>
-            public RouteSearch.Field After;
+            public Field After;
             public int Reached;
 
             /// <summary>
@@ -171,22 +171,22 @@ namespace SoundPropagation
         private sealed class Set
         {
             public NavGrid Grid;
-            public readonly Field[] F = new Field[RouteSearch.FieldCount];
+            public readonly Field[] F = new Field[FieldCount];
             public Vector3 Listener;
             public DoorLinks Doors;
             public bool[] Closed;
             public float Millis;
             public int Reached;
 
-            public readonly Vector3[] Openings = new Vector3[RouteSearch.MaxOpenings];
+            public readonly Vector3[] Openings = new Vector3[MaxOpenings];
             public int OpeningCount;
             public int PairCount;
-            public readonly int[] PairA = new int[RouteSearch.MaxPairs];
-            public readonly int[] PairB = new int[RouteSearch.MaxPairs];
+            public readonly int[] PairA = new int[MaxPairs];
+            public readonly int[] PairB = new int[MaxPairs];
 
             public Set()
             {
-                for (int i = 0; i < RouteSearch.FieldCount; i++) F[i] = new Field();
+                for (int i = 0; i < FieldCount; i++) F[i] = new Field();
             }
         }
 
@@ -217,8 +217,7 @@ namespace SoundPropagation
         private readonly List<Vector3> _pulled = new List<Vector3>(64);
         private readonly List<int> _pulledJumps = new List<int>(4);
 
-        private readonly RouteInfo[] _cand =
-            new RouteInfo[5];
+        private readonly RouteInfo[] _cand = new RouteInfo[5];
 
         private readonly List<Vector3>[] _candPoints;
         private readonly int[] _order = new int[5];
@@ -234,7 +233,7 @@ namespace SoundPropagation
             _byLength = Comparer<int>.Create((a, b) => _cand[a].Length.CompareTo(_cand[b].Length));
             // A background thread, so it does not keep the process alive; it loops for the
             // lifetime of the object.
-            _thread = new System.Threading.Thread(Work)
+            _thread = new Thread(Work)
             {
                 IsBackground = true,
                 Name = "SoundPropagation routes",
@@ -565,9 +564,9 @@ namespace SoundPropagation
             float limit = _jobMaxLength;
 
             // Indexed by direction, exactly as Offset is.
-            var stepk = new float[27];
+            var stepMetres = new float[27];
             // Step lengths in metres, one per direction.
-            for (int i = 0; i < 27; i++) stepk[i] = NavGrid.StepLength[i] * cell;
+            for (int i = 0; i < 27; i++) stepMetres[i] = NavGrid.StepLength[i] * cell;
 
             _heapCount = 0;
             if (linkRoots == null)
@@ -584,15 +583,15 @@ namespace SoundPropagation
             {
                 foreach (Link link in _jobLinks)
                 {
-                    int ex = link.Exit;
+                    int exit = link.Exit;
                     // Links whose exits Main did not reach are skipped.
-                    if (linkRoots.Stamp[ex] != linkRoots.Gen) continue;
-                    float exitAt = linkRoots.Dist[ex];
+                    if (linkRoots.Stamp[exit] != linkRoots.Gen) continue;
+                    float exitAt = linkRoots.Dist[exit];
                     foreach (int entry in link.Entries)
                     {
                         // When several links feed one entry, the cheapest exit wins.
                         if (stamp[entry] == gen && dist[entry] <= exitAt) continue;
-                        dist[entry] = exitAt; next[entry] = ex; jump[entry] = gen; stamp[entry] = gen;
+                        dist[entry] = exitAt; next[entry] = exit; jump[entry] = gen; stamp[entry] = gen;
                         Push(exitAt, entry);
                     }
                 }
@@ -609,15 +608,15 @@ namespace SoundPropagation
                 if (d > dist[c]) continue;
                 reached++;
 
-                if (useLinks && _exits.TryGetValue(c, out var exits))
-                    foreach (int nn in exits)
+                if (useLinks && _exits.TryGetValue(c, out var entries))
+                    foreach (int entry in entries)
                     {
-                        if (block != null && block[nn] == blockGen) continue;
+                        if (block != null && block[entry] == blockGen) continue;
                         // A link hop costs nothing, so it only wins over a strictly longer
                         // distance.
-                        if (stamp[nn] == gen && dist[nn] <= d) continue;
-                        stamp[nn] = gen; dist[nn] = d; next[nn] = c; jump[nn] = gen;
-                        Push(d, nn);
+                        if (stamp[entry] == gen && dist[entry] <= d) continue;
+                        stamp[entry] = gen; dist[entry] = d; next[entry] = c; jump[entry] = gen;
+                        Push(d, entry);
                     }
 
                 uint bits = open[c];
@@ -628,7 +627,7 @@ namespace SoundPropagation
                     int n = c + offset[i];
                     if (block != null && block[n] == blockGen) continue;
 
-                    float nd = d + stepk[i];
+                    float nd = d + stepMetres[i];
 
                     // A shut door costs extra rather than stopping the search.
                     if (doorMask != null && (doorMask[c] & (1u << i)) != 0 && doors.Shut(c, i, closed)) nd += doorPenalty;
