@@ -131,10 +131,7 @@ internal static class SoundModel
         {
             // FloorVolume goes in as a linear amplitude, not through Gain, so its power is its
             // square.
-            var db = s.FloorVolume.Value;
-            var hz = s.FloorCutoffHz.Value;
-
-            Add(db, Mathf.Min(hz, Air(g.HasRoute ? g.R0.Length : g.Straight, s)), ref loudness, ref logCut);
+            Add(s.FloorVolume.Value, Mathf.Min(s.FloorCutoffHz.Value, Air(g.HasRoute ? g.R0.Length : g.Straight, s)), ref loudness, ref logCut);
         }
 
         // Near silence returns no volume and the lowest cut-off, and keeps the divisions below

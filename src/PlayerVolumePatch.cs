@@ -223,9 +223,8 @@ internal static class PlayerVolumeRows
         var left = LeftEdge(rt, mute, out midY, out height);
         if (textMute && textMute.activeSelf)
         {
-            float y, h;
             // The slider goes left of whichever button reaches further left.
-            left = Mathf.Min(left, LeftEdge(rt, textMute.GetComponent<RectTransform>(), out y, out h));
+            left = Mathf.Min(left, LeftEdge(rt, textMute.GetComponent<RectTransform>(), out _, out _));
         }
         // All sizes follow the mute button's height. A height of 40 gives a gap of 10, a slider
         // 120 wide and 20 tall, and a label 64 wide.
@@ -242,7 +241,7 @@ internal static class PlayerVolumeRows
         Place(srt, x, midY, w, height * 0.5f);
         var labelGo = new GameObject("PlayerVolumeLabel", typeof(RectTransform));
         var label = labelGo.AddComponent<TextMeshProUGUI>();
-        var trt = (RectTransform)label.rectTransform;
+        var trt = label.rectTransform;
         trt.SetParent(rt, false);
         labelGo.AddComponent<LayoutElement>().ignoreLayout = true;
         // The label's centre is left of the slider and a gap. With height 40 and left 0, it sits

@@ -60,10 +60,10 @@ internal sealed class PlayerVolumeRuntime : MonoBehaviour
             if (v.Gain && v.Speaker)
             {
                 // With the setting off, 1 brings every voice back to full volume.
-                float x = enabled ? PlayerVolumes.Get(v.Speaker.PlayerSteamID) : 1f;
+                float volume = enabled ? PlayerVolumes.Get(v.Speaker.PlayerSteamID) : 1f;
                 // In a match, muting the speaker's own AudioSource also silences their body voice.
-                if (enabled && v.InMatch && v.LobbySource && v.LobbySource.mute) x = 0f;
-                v.Gain.Target = x;
+                if (enabled && v.InMatch && v.LobbySource && v.LobbySource.mute) volume = 0f;
+                v.Gain.Target = volume;
             }
         }
         PlayerVolumeRow.ShowAll(enabled);

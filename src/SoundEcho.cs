@@ -30,7 +30,6 @@ internal sealed class SoundEcho : MonoBehaviour
     private float _nextProbe;
     private float _wetTarget, _wet;
     private float _decayTarget = 0.5f, _decay = 0.5f;
-    private float _speakerEnclosure;
     private float _softTarget, _soft;
 
     // A voice always echoes; other sounds follow their own setting.
@@ -93,7 +92,6 @@ internal sealed class SoundEcho : MonoBehaviour
                 Space.Probe(_source.transform.position, out var enclosure, out var size, out var softness);
                 Enclosure = enclosure;
                 RoomSize = size;
-                _speakerEnclosure = enclosure;
                 _softTarget = softness;
 
                 // The blend runs 0 to 1. Below 0.4 there is no room echo, and at 0.95 it is full.
@@ -120,7 +118,7 @@ internal sealed class SoundEcho : MonoBehaviour
         // Without room echo, the tail is dimmed only by the listener's own enclosure, and full
         // enclosure leaves a third of it.
         var earBlend = Room
-            ? SpeakerWeight * _speakerEnclosure + 0.3f * SoundRuntime.ListenerEnclosure
+            ? SpeakerWeight * Enclosure + 0.3f * SoundRuntime.ListenerEnclosure
             : SoundRuntime.ListenerEnclosure;
         FarWet = settings.Far.Value
             ? settings.TailStrength.Value * Far * Mathf.Lerp(1f, 1f / 3f, earBlend)

@@ -41,7 +41,7 @@ internal static class Space
     {
         // A flat ring, a ring tilted up and one straight up, weighted so the directions above the head count more: what is overhead is what makes a space feel closed.
         float wall = 0, overhead = 0;
-        float flat = 0, soft = 0;
+        float distances = 0, soft = 0;
         var n = 0;
         for (var i = 0; i < Directions.Length; i++)
         {
@@ -52,17 +52,16 @@ internal static class Space
             // The flat ring sums to 1, and the overhead rays (four at 1/6 plus the vertical at
             // 1/3) also sum to 1.
             if (i < 8) wall += 1f / 8f; else overhead += i == 12 ? 1f / 3f : 1f / 6f;
-            flat += d;
+            distances += d;
             soft += Softness(hit);
             n++;
         }
         // Walls count fully only with something overhead: under open sky they count a quarter.
-        var weight = wall * Mathf.Lerp(0.25f, 1f, overhead);
         // Enclosure stays within 0 to 1: eight walls and no roof give 0.25.
-        enclosure = weight;
+        enclosure = wall * Mathf.Lerp(0.25f, 1f, overhead);
         // Misses do not enter the mean, so one hit at 2 m with everything else open reads as a 2 m
         // room.
-        size = n > 0 ? flat / n : Range;
+        size = n > 0 ? distances / n : Range;
         softness = n > 0 ? soft / n : 0f;
     }
 

@@ -31,7 +31,7 @@ internal static class TestSounds
         {
             return;
         }
-        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        var keyboard = Keyboard.current;
         var listener = SoundRuntime.Listener;
         if (keyboard == null || !listener)
         {
@@ -54,9 +54,9 @@ internal static class TestSounds
 
         // Unscaled time keeps the once-a-second log running while the game is paused. It is
         // skipped while SoundRuntime.LogOn is set.
-        if (Time.unscaledTime >= nextLog && !SoundRuntime.LogOn)
+        if (Time.unscaledTime >= _nextLog && !SoundRuntime.LogOn)
         {
-            nextLog = Time.unscaledTime + 1f;
+            _nextLog = Time.unscaledTime + 1f;
             foreach (var emitter in runtime.Emitters)
             {
                 // Only emitters whose object sits in Placed are logged, so crowd speakers never
@@ -85,7 +85,7 @@ internal static class TestSounds
         return listener.position + forward * 6f;
     }
 
-    private static float nextLog;
+    private static float _nextLog;
     private static readonly List<GameObject> Crowd = new();
 
     /// <summary>A fixed sound in the world; re-placing a kind moves its sound.</summary>
