@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
-using BepInEx;
-using FishNet.Object;
 using HarmonyLib;
-using HeathenEngineering.SteamworksIntegration;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

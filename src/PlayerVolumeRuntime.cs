@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using FishNet.Object;
 using HarmonyLib;
 using HeathenEngineering.SteamworksIntegration;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace SoundPropagation;
 

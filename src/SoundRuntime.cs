@@ -3,10 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
-using FishNet.Object;
-using HarmonyLib;
 using HeathenEngineering.SteamworksIntegration;
 using UnityEngine;
 
