@@ -171,7 +171,7 @@ namespace SoundPropagation
         private sealed class Set
         {
             public NavGrid Grid;
-            public readonly Field[] F = new Field[FieldCount];
+            public readonly Field[] Fields = new Field[FieldCount];
             public Vector3 Listener;
             public DoorLinks Doors;
             public bool[] Closed;
@@ -186,7 +186,7 @@ namespace SoundPropagation
 
             public Set()
             {
-                for (int i = 0; i < FieldCount; i++) F[i] = new Field();
+                for (int i = 0; i < FieldCount; i++) Fields[i] = new Field();
             }
         }
 
@@ -449,7 +449,7 @@ namespace SoundPropagation
 
             // Fields not run this time keep data from an earlier search; clearing Used makes Read
             // skip them.
-            for (int i = 0; i < set.F.Length; i++) set.F[i].Used = false;
+            for (int i = 0; i < set.Fields.Length; i++) set.Fields[i].Used = false;
 
             foreach (var list in _exits.Values) { list.Clear(); _listPool.Push(list); }
             _exits.Clear();
@@ -467,18 +467,18 @@ namespace SoundPropagation
                     list.AddRange(link.Entries);
                 }
 
-            Run(set, set.F[Main], useLinks, false, null);
-            set.Reached = set.F[Main].Reached;
+            Run(set, set.Fields[Main], useLinks, false, null);
+            set.Reached = set.Fields[Main].Reached;
 
             set.PairCount = set.OpeningCount = 0;
             if (!_jobSeveral) return;
 
             if (useLinks)
             {
-                Run(set, set.F[NoLinks], false, false, null);
+                Run(set, set.Fields[NoLinks], false, false, null);
                 // Seeded from the entries of links whose exits Main reached, at Main's distance,
                 // so the read walks back through Main.
-                Run(set, set.F[LinkOnly], true, false, set.F[Main]);
+                Run(set, set.Fields[LinkOnly], true, false, set.Fields[Main]);
             }
 
             for (int i = 0; i < _jobOpeningCount; i++)
@@ -486,7 +486,7 @@ namespace SoundPropagation
                 // Starts a new block generation, so each opening search blocks only its own
                 // opening.
                 BlockAround(grid, _jobOpenings[i], true);
-                Run(set, set.F[Blocked + i], useLinks, true, null);
+                Run(set, set.Fields[Blocked + i], useLinks, true, null);
                 set.Openings[i] = _jobOpenings[i];
             }
             set.OpeningCount = _jobOpeningCount;
@@ -497,7 +497,7 @@ namespace SoundPropagation
                 // Adds to the generation just started, so both ends of the pair are blocked
                 // together.
                 BlockAround(grid, _jobOpenings[_jobPairB[p]], false);
-                Run(set, set.F[Paired + p], useLinks, true, null);
+                Run(set, set.Fields[Paired + p], useLinks, true, null);
                 set.PairA[p] = _jobPairA[p];
                 set.PairB[p] = _jobPairB[p];
             }
@@ -715,7 +715,7 @@ namespace SoundPropagation
 
             lock (_swap)
             {
-                Field f = _front.F[Main];
+                Field f = _front.Fields[Main];
                 return !_frontValid || _front.Grid != grid || f.Stamp[grid.Index(x, y, z)] == f.Gen;
             }
         }
@@ -775,7 +775,7 @@ namespace SoundPropagation
                 {
                     RouteInfo main = _cand[0];
 
-                    if (set.F[NoLinks].Used)
+                    if (set.Fields[NoLinks].Used)
                     {
                         // The alternative to the main route: without links if it used any,
                         // otherwise only through links.
@@ -858,7 +858,7 @@ namespace SoundPropagation
         {
             route = default;
 
-            Field f = set.F[which];
+            Field f = set.Fields[which];
             if (!f.Used) return false;
 
             // The reached cell around the sound with the lowest total cost that
